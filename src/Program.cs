@@ -111,7 +111,7 @@ namespace FenviLia
           }
           else
           {
-            OutputMessage.WriteLine(@"Project file ""{0}"" n ot found.", fileInfo.FullName);
+            OutputMessage.WriteLine(@"Project file ""{0}"" not found.", fileInfo.FullName);
             return 1;
           }
         }
