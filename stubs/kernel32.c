@@ -28,13 +28,19 @@ static char *read_file(const char *file)
   return text;
 }
 
-/* Whether the text from start to end, blanks trimmed, is name. */
-static int same_name(const char *start, const char *end, const char *name)
+/* Moves start and end inward past blanks. */
+static void trim(char **start, char **end)
 {
-  while (start < end && isspace((unsigned char)*start))
-    start++;
-  while (end > start && isspace((unsigned char)end[-1]))
-    end--;
+  while (*start < *end && isspace((unsigned char)**start))
+    (*start)++;
+  while (*end > *start && isspace((unsigned char)(*end)[-1]))
+    (*end)--;
+}
+
+/* Whether the text from start to end, blanks trimmed, is name. */
+static int same_name(char *start, char *end, const char *name)
+{
+  trim(&start, &end);
   return (size_t)(end - start) == strlen(name) && strncasecmp(start, name, end - start) == 0;
 }
 
@@ -48,10 +54,7 @@ static void scan(char *text, const char *section, const char *key, Found *found)
     char *next = strchr(line, '\n'), *start = line, *end, *equals;
     next = next ? next + 1 : line + strlen(line);
     end = next;
-    while (start < end && isspace((unsigned char)*start))
-      start++;
-    while (end > start && isspace((unsigned char)end[-1]))
-      end--;
+    trim(&start, &end);
     if (*start == '[')
     {
       char *close = memchr(start, ']', end - start);
@@ -62,9 +65,9 @@ static void scan(char *text, const char *section, const char *key, Found *found)
     {
       found->line = line;
       found->line_end = next;
-      for (found->value = equals + 1; found->value < end && isspace((unsigned char)*found->value); )
-        found->value++;
+      found->value = equals + 1;
       found->value_end = end;
+      trim(&found->value, &found->value_end);
     }
     if (in_section && start < end)
       found->section_end = next;

@@ -174,6 +174,17 @@ static HRESULT property_query_interface(void *this, const GUID *iid, void **obje
 
 static uint32_t property_add_ref(void *this) { return ++((PropertyStorage *)this)->refs; }
 
+static void free_pending(PropertyStorage *properties)
+{
+  while (properties->pending)
+  {
+    Pending *next = properties->pending->next;
+    free(properties->pending->value);
+    free(properties->pending);
+    properties->pending = next;
+  }
+}
+
 /* Values written and not committed are dropped with the last reference. */
 static uint32_t property_release(void *this)
 {
@@ -181,13 +192,7 @@ static uint32_t property_release(void *this)
   int refs = --properties->refs;
   if (refs == 0)
   {
-    while (properties->pending)
-    {
-      Pending *next = properties->pending->next;
-      free(properties->pending->value);
-      free(properties->pending);
-      properties->pending = next;
-    }
+    free_pending(properties);
     storage_release(properties->storage);
     free(properties);
   }
@@ -245,16 +250,12 @@ static HRESULT property_commit(void *this, uint32_t flags)
 {
   PropertyStorage *properties = this;
   HRESULT result = S_OK;
-  while (properties->pending)
-  {
-    Pending *next = properties->pending->next;
-    if (!WritePrivateProfileString(properties->section, properties->pending->id,
-                                   properties->pending->value, properties->storage->path))
+  Pending *pending;
+  for (pending = properties->pending; pending; pending = pending->next)
+    if (!WritePrivateProfileString(properties->section, pending->id, pending->value,
+                                   properties->storage->path))
       result = STG_E_ACCESSDENIED;
-    free(properties->pending->value);
-    free(properties->pending);
-    properties->pending = next;
-  }
+  free_pending(properties);
   return result;
 }
 

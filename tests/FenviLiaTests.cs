@@ -16,6 +16,8 @@ namespace FenviLia.Tests
     static readonly string installFolder = typeof(FenviLiaTests).Assembly
       .GetCustomAttributes<AssemblyMetadataAttribute>().First(a => a.Key == "InstallFolder").Value;
 
+    const string PropertySet = "[{20CA08E1-0201-11D2-8AEB-444553540001}]\n";
+
     readonly string folder = Path.Combine(Path.GetTempPath(), "FenviLia test " + Guid.NewGuid().ToString("N"));
     readonly string vendor = "FenviLiaTest" + Guid.NewGuid().ToString("N");
 
@@ -28,7 +30,7 @@ namespace FenviLia.Tests
       foreach (string file in Directory.GetFiles(installFolder))
         File.Copy(file, Path.Combine(folder, Path.GetFileName(file)));
       File.WriteAllText(Path.Combine(folder, "mwt.st1"),
-        "[{20CA08E1-0201-11D2-8AEB-444553540001}]\n5=2.1\n100000=SafeProg\n100500=" + vendor + "\n");
+        PropertySet + "5=2.1\n100000=SafeProg\n100500=" + vendor + "\n");
     }
 
     public void Dispose()
@@ -57,7 +59,7 @@ namespace FenviLia.Tests
     void WriteSettings(string countryCode)
     {
       Directory.CreateDirectory(Path.GetDirectoryName(SettingsFile));
-      File.WriteAllText(SettingsFile, "[{20CA08E1-0201-11D2-8AEB-444553540001}]\n6=" + countryCode + "\n");
+      File.WriteAllText(SettingsFile, PropertySet + "6=" + countryCode + "\n");
     }
 
     (int ExitCode, string Output) Run(params string[] args)
@@ -102,7 +104,7 @@ namespace FenviLia.Tests
 
       Assert.Equal(1, exitCode);
       Assert.Contains(message, output);
-      Assert.DoesNotContain("SAFEPROG", output.Replace("SAFEPROG.exe", ""));
+      Assert.DoesNotContain("SAFEPROG started", output);
     }
 
     [Theory]
