@@ -162,6 +162,9 @@ namespace FenviLia
     bool SetSafeProgUILanguage(string pathAndFilename, string countryCode)
     {
       bool success = false;
+      IStorage storage = null;
+      IPropertySetStorage storageAsPropertySetStorage = null;
+      IPropertyStorage propertyStorage = null;
       
       try
       {
@@ -169,15 +172,13 @@ namespace FenviLia
         // and the language stays unchanged.
         const uint STGM_FLAGS = 0x00000002 | 0x00000010; // STGM_READWRITE | STGM_SHARE_EXCLUSIVE
         
-        IStorage storage;
         int returnCode = StorageNative.StgOpenStorage(pathAndFilename, null, STGM_FLAGS, IntPtr.Zero, 0, out storage);
         
         if (returnCode == 0)
         {
-          IPropertySetStorage storageAsPropertySetStorage = (IPropertySetStorage) storage;
+          storageAsPropertySetStorage = (IPropertySetStorage) storage;
           
           Guid guidUserDefinedProperties = new Guid("{20CA08E1-0201-11D2-8AEB-444553540001}");
-          IPropertyStorage propertyStorage;
           storageAsPropertySetStorage.Open(ref guidUserDefinedProperties, STGM_FLAGS, out propertyStorage);
           
           PROPSPEC[] propSpec = new PROPSPEC[1];
@@ -187,16 +188,15 @@ namespace FenviLia
           
           PROPVARIANT[] propVariant = new PROPVARIANT[1];
           propVariant[0].VariantType = 8; // VT_BSTR
-          // This BSTR is never freed here.
           propVariant[0].unionmember = Marshal.StringToBSTR(countryCode);
 
           // Commit must follow WriteMultiple in this transacted flow, or the change is discarded
           // when the storage is released.
           propertyStorage.WriteMultiple( 1, propSpec, propVariant, 2 );
           propertyStorage.Commit(0);
+          Marshal.FreeBSTR(propVariant[0].unionmember);
           
-          // Released innermost first; an exception before here skips the releases and leaves the
-          // file open until finalization.
+          // Released innermost first; after an exception, the finally block releases what is left.
           Marshal.ReleaseComObject(propertyStorage);
           propertyStorage = null;
           
@@ -213,6 +213,15 @@ namespace FenviLia
       {
         OutputMessage.WriteLine("Error in setSafeProgUILanguage: {0}", e.Message);
       }
+      finally
+      {
+        if (propertyStorage != null)
+          Marshal.ReleaseComObject(propertyStorage);
+        if (storageAsPropertySetStorage != null)
+          Marshal.ReleaseComObject(storageAsPropertySetStorage);
+        if (storage != null)
+          Marshal.ReleaseComObject(storage);
+      }
       
       return success;
     }
@@ -221,21 +230,22 @@ namespace FenviLia
     {
       bool success = false;
       propertyValue = string.Empty;
+      IStorage storage = null;
+      IPropertySetStorage storageAsPropertySetStorage = null;
+      IPropertyStorage propertyStorage = null;
       
       try
       {
         // STGM_READ is 0, so this is read-only with an exclusive share.
         const uint STGM_FLAGS = 0x00000000 | 0x00000010; // STGM_READ | STGM_SHARE_EXCLUSIVE
         
-        IStorage storage;
         int returnCode = StorageNative.StgOpenStorage(propertySetFile, null, STGM_FLAGS, IntPtr.Zero, 0, out storage);
         
         if (returnCode == 0)
         {
-          IPropertySetStorage storageAsPropertySetStorage = (IPropertySetStorage) storage;
+          storageAsPropertySetStorage = (IPropertySetStorage) storage;
           
           Guid guidUserDefinedProperties = new Guid("{20CA08E1-0201-11D2-8AEB-444553540001}");
-          IPropertyStorage propertyStorage;
           storageAsPropertySetStorage.Open(ref guidUserDefinedProperties, STGM_FLAGS, out propertyStorage);
           
           PROPSPEC[] propSpec = new PROPSPEC[1];
@@ -267,6 +277,15 @@ namespace FenviLia
       catch (Exception e)
       {
         OutputMessage.WriteLine("Error in readSafeProgStringProperty: {0}", e.Message);
+      }
+      finally
+      {
+        if (propertyStorage != null)
+          Marshal.ReleaseComObject(propertyStorage);
+        if (storageAsPropertySetStorage != null)
+          Marshal.ReleaseComObject(storageAsPropertySetStorage);
+        if (storage != null)
+          Marshal.ReleaseComObject(storage);
       }
       
       return success;

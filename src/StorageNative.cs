@@ -7,43 +7,37 @@ namespace FenviLia
   // property storage
   // -----------------------------------------------------------------
 
-  [StructLayout(LayoutKind.Explicit, Pack=4)]
+  [StructLayout(LayoutKind.Sequential)]
   public struct PROPSPEC
   {
     /// <summary>
     /// Selects the union member: with kind 1 the pointer-sized field carries the numeric property
     /// ID itself, not an address.
     /// </summary>
-    [FieldOffset(0)]
     public uint ulKind;       // kind of property
-    [FieldOffset(4)]
     public IntPtr unionmember;
   }
     
   /// <summary>
-  /// Laid out to match the native PROPVARIANT header: an 8-byte tag block followed by the value
-  /// union at offset 8.
+  /// Laid out to match the native PROPVARIANT: an 8-byte tag block followed by the value union at
+  /// offset 8, two pointers wide, so an element takes 16 bytes in 32-bit and 24 in 64-bit.
   /// </summary>
-  [StructLayout(LayoutKind.Explicit, Pack=8)] 
+  [StructLayout(LayoutKind.Sequential, Pack=8)] 
   public struct PROPVARIANT
   {   
     /// <summary>
     /// Read back to decide how to interpret unionmember; 8 means the union holds a BSTR pointer.
     /// </summary>
-    [FieldOffset(0)] 
     public ushort VariantType;         // variant type (check possible values at MSDN)
-    [FieldOffset(2)] 
     public byte wReserved1;
-    [FieldOffset(3)] 
     public byte wReserved2;
-    [FieldOffset(4)] 
     public uint wReserved3;
     /// <summary>
-    /// Only pointer-sized values fit here, which is enough for the BSTR strings this program reads
-    /// and writes.
+    /// Only pointer-sized values are read here, which is enough for the BSTR strings this program
+    /// reads and writes.
     /// </summary>
-    [FieldOffset(8)] 
     public IntPtr unionmember;
+    public IntPtr unionmemberSecondWord;
   }
   
   /// <summary>
@@ -137,6 +131,18 @@ namespace FenviLia
     Guid("0000000B-0000-0000-C000-000000000046")]
   public interface IStorage 
   {
+    void CreateStream( [In, MarshalAs(UnmanagedType.LPWStr)] String pwcsName, 
+                       [In] uint grfMode, 
+                       [In] uint reserved1, 
+                       [In] uint reserved2, 
+                       [MarshalAs(UnmanagedType.Interface)] out System.Runtime.InteropServices.ComTypes.IStream ppstm );
+    
+    void OpenStream( [In, MarshalAs(UnmanagedType.LPWStr)] String pwcsName, 
+                     [In] IntPtr reserved1, 
+                     [In] uint grfMode, 
+                     [In] uint reserved2, 
+                     [MarshalAs(UnmanagedType.Interface)] out System.Runtime.InteropServices.ComTypes.IStream ppstm );
+    
     void CreateStorage( [In, MarshalAs(UnmanagedType.LPWStr)] String pwcsName, 
                          [In] uint grfMode,
                          [In] uint reserved1, 

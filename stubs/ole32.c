@@ -25,9 +25,14 @@ typedef int32_t HRESULT;
 #define VT_BSTR 8
 
 typedef struct { uint32_t data1; uint16_t data2, data3; uint8_t data4[8]; } GUID;
-/* As StorageNative declares them: the property ID at offset 4, the value at offset 8. */
-typedef struct { uint32_t kind, propid, high; } PROPSPEC;
-typedef struct { uint16_t vt, reserved1, reserved2, reserved3; void *value; } PROPVARIANT;
+/* Laid out as in the native headers: the union after a pointer-aligned gap, and a value union
+   that also holds a counted array, so a PROPVARIANT takes 16 bytes in 32-bit and 24 in 64-bit. */
+typedef struct { uint32_t kind; union { uint32_t propid; uint16_t *name; }; } PROPSPEC;
+typedef struct
+{
+  uint16_t vt, reserved1, reserved2, reserved3;
+  union { void *value; double real; struct { uint32_t count; void *elements; } array; };
+} PROPVARIANT;
 typedef HRESULT (*Method)();
 
 int GetPrivateProfileString(const char *, const char *, const char *, char *, int, const char *);
@@ -263,7 +268,7 @@ static const Method storage_vtbl[] =
 {
   (Method)storage_query_interface, (Method)storage_add_ref, (Method)storage_release,
   not_implemented, not_implemented, not_implemented, not_implemented, not_implemented,
-  not_implemented
+  not_implemented, not_implemented, not_implemented
 };
 
 static const Method set_vtbl[] =
