@@ -21,7 +21,6 @@ typedef int32_t HRESULT;
 #define STG_E_ACCESSDENIED ((HRESULT)0x80030005)
 #define STG_E_INVALIDPARAMETER ((HRESULT)0x80030057)
 #define PRSPEC_PROPID 1
-#define VT_EMPTY 0
 #define VT_BSTR 8
 
 typedef struct { uint32_t data1; uint16_t data2, data3; uint8_t data4[8]; } GUID;
