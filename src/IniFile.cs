@@ -49,7 +49,7 @@ namespace FenviLia
       StringBuilder temp = new StringBuilder(255);
       // A missing file, section or key yields the empty default, so the caller sees "" rather than
       // an error.
-      int i = GetPrivateProfileString(section, key, string.Empty, temp, 255, this.path);
+      GetPrivateProfileString(section, key, string.Empty, temp, 255, this.path);
       return temp.ToString();
     }
   }
