@@ -18,7 +18,7 @@ namespace FenviLia
     {
       // The calling assembly is this executable, so helper files are found next to it regardless
       // of the working directory.
-      myPath = new FileInfo(System.Reflection.Assembly.GetCallingAssembly().Location).DirectoryName;
+      myPath = new FileInfo(Assembly.GetCallingAssembly().Location).DirectoryName;
     }
     
     public bool SetLanguage(string languageString)

@@ -9,7 +9,7 @@ namespace FenviLia
     static int Main(string[] args)
     {
       // Get executing assembly
-      string executingAssemblyName = System.Reflection.Assembly.GetExecutingAssembly().GetName().Name;
+      string executingAssemblyName = Assembly.GetExecutingAssembly().GetName().Name;
       
       // Create new launcher
       Launcher launcher = new Launcher();
